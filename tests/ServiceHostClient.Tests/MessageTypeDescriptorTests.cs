@@ -1,5 +1,3 @@
-using System.Xml;
-
 using Xunit;
 
 using MessageTypeDescriptor = Sage.Messaging.MessageTypeDescriptor;
@@ -18,13 +16,9 @@ namespace ServiceHostClient.Tests
             outer["Origin"] = "here";
             outer.ExtendedXml = inner.Xml;
 
-            XmlDocument document = new XmlDocument();
-            document.LoadXml(outer.Xml);
-
-            Assert.Equal("Outer.Id", document.DocumentElement.GetAttribute("Id"));
+            Assert.NotNull(Messages.Find(outer.Xml, "/MessageTypeDescriptor[@Id='Outer.Id']/ExtendedXml/MessageTypeDescriptor[@Id='Inner.Id']"));
             Assert.Equal("here", Messages.Parameter(outer.Xml, "Outer.Id", "Origin"));
             Assert.Equal("a <b> & \"c\"", Messages.Parameter(outer.Xml, "Inner.Id", "Text"));
-            Assert.NotNull(document.SelectSingleNode("/MessageTypeDescriptor/ExtendedXml/MessageTypeDescriptor[@Id='Inner.Id']"));
         }
     }
 }

@@ -62,7 +62,7 @@ namespace ServiceHostClient.Tests
             RecordingTarget target = Register("Test.Broadcast", "A");
 
             Assert.Equal("A replied", SystemMessageBoardFactory.NetworkBroadcastMessageBoardChannel.SendMessage(Messages.Xml("Test.Broadcast"), "argument"));
-            Assert.NotNull(Messages.Find(target.Xml, "__ServiceHost.MessageId.NETWORK_BROADCAST_REQUEST']/ExtendedXml/MessageTypeDescriptor[@Id='Test.Broadcast"));
+            Assert.NotNull(Messages.Find(target.Xml, "//MessageTypeDescriptor[@Id='__ServiceHost.MessageId.NETWORK_BROADCAST_REQUEST']/ExtendedXml/MessageTypeDescriptor[@Id='Test.Broadcast']"));
         }
 
         [Fact]
@@ -100,7 +100,7 @@ namespace ServiceHostClient.Tests
                 Environment.SetEnvironmentVariable("SSH_CONNECTION", null);
                 SystemMessageBoardFactory.LocalMessageBoardChannel.SendMessage(Messages.Xml("Test.TerminalServices"), null);
 
-                Assert.Null(Messages.Find(target.Xml, "__ServiceHost.MessageId.TERMINAL_SERVICES_SESSION"));
+                Assert.Null(Messages.Find(target.Xml, "//MessageTypeDescriptor[@Id='__ServiceHost.MessageId.TERMINAL_SERVICES_SESSION']"));
             }
             finally
             {
@@ -210,18 +210,21 @@ namespace ServiceHostClient.Tests
         }
 
         public static XmlNode Find(string xml,
-                                   string msgId)
+                                   string xpath)
         {
             XmlDocument document = new XmlDocument();
             document.LoadXml(xml);
-            return document.SelectSingleNode(String.Format(CultureInfo.InvariantCulture, "//MessageTypeDescriptor[@Id='{0}']", msgId));
+            return document.SelectSingleNode(xpath);
         }
 
         public static string Parameter(string xml,
                                        string msgId,
                                        string name)
         {
-            return Find(xml, msgId + "']/Parameter[@Name='" + name).Attributes["Value"].Value;
+            return Find(xml, String.Format(CultureInfo.InvariantCulture,
+                                           "//MessageTypeDescriptor[@Id='{0}']/Parameter[@Name='{1}']/@Value",
+                                           msgId,
+                                           name)).Value;
         }
     }
 }
