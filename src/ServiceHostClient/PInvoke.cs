@@ -26,6 +26,16 @@ namespace Sage.PInvoke
         public static extern void WTSFreeMemory(IntPtr memory);
     }
 
+    internal static class Libc
+    {
+        // 0600: read and write for the owner alone.
+        public const int UserReadWrite = 0x180;
+
+        [DllImport("libc", SetLastError = true)]
+        public static extern int chmod(string path,
+                                       int    mode);
+    }
+
     internal static class TerminalServices
     {
         // True when the current session is a remote (Terminal Services) one: its client protocol type is not the console's 0.

@@ -2,9 +2,11 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.Runtime.Serialization.Formatters;
+using System.Security.Principal;
 
 
 namespace Sage.ServiceHost
@@ -55,10 +57,18 @@ namespace Sage.ServiceHost
 
                     Hashtable properties = new Hashtable();
                     properties["portName"] = portName;
+                    // The channel takes full types, so only this process's user may connect to it.
+                    properties["authorizedGroup"] = WindowsIdentity.GetCurrent().Name;
                     BinaryServerFormatterSinkProvider serverSinkProvider = new BinaryServerFormatterSinkProvider();
                     serverSinkProvider.TypeFilterLevel = TypeFilterLevel.Full;
                     ChannelServices.RegisterChannel(new IpcChannel(properties, null, serverSinkProvider),
                                                     false);
+                    // Mono takes no authorizedGroup: its channel is a socket in the temp folder, open to every user.
+                    if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    {
+                        Sage.PInvoke.Libc.chmod(Path.Combine(Path.GetTempPath(), portName),
+                                                Sage.PInvoke.Libc.UserReadWrite);
+                    }
                     _proxyIpcServerChannelName = portName;
                 }
                 return _proxyIpcServerChannelName;

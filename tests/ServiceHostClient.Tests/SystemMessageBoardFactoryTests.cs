@@ -31,6 +31,9 @@ namespace ServiceHostClient.Tests
             Assert.Equal("A replied", SystemMessageBoardFactory.LocalMessageBoardChannel.SendMessage(Messages.Xml("Test.Local"), "argument"));
             Assert.Equal("argument", target.Argument);
             Assert.Equal("text", Messages.Parameter(target.Xml, "Test.Local", "Text"));
+
+            // The channel that the target is marshaled on takes full types: only this user may connect to it.
+            Assert.Equal("600", UnixFileMode(Path.Combine(Path.GetTempPath(), "servicehostclient" + Process.GetCurrentProcess().Id)));
         }
 
         [Fact]
@@ -121,6 +124,17 @@ namespace ServiceHostClient.Tests
             RecordingTarget target = new RecordingTarget(name);
             SystemMessageBoardFactory.LocalMessageBoardTargetCache.AddRunningTarget(msgId, target);
             return target;
+        }
+
+        private static string UnixFileMode(string path)
+        {
+            ProcessStartInfo startInfo = new ProcessStartInfo("stat", "-c %a \"" + path + "\"");
+            startInfo.UseShellExecute        = false;
+            startInfo.RedirectStandardOutput = true;
+            using (Process stat = Process.Start(startInfo))
+            {
+                return stat.StandardOutput.ReadToEnd().Trim();
+            }
         }
 
         private sealed class RecordingTarget : MarshalByRefObject, IMessageTargetWithReturn
